@@ -58,6 +58,36 @@ namespace Ensure
         public required string Help { get; set; }
     }
 
+    public class Check
+    {
+        [JsonPropertyName("name")]
+        public required string Name { get; set; }
+
+        [JsonPropertyName("display_name")]
+        public string? DisplayName { get; set; }
+
+        [JsonPropertyName("compliant")]
+        public bool Compliant { get; set; }
+
+        [JsonPropertyName("remediation")]
+        public Remediation? Remediation { get; set; }
+
+        [JsonPropertyName("extra")]
+        public string[]? Extra { get; set; }
+    }
+
+    public class DeviceStatus
+    {
+        [JsonPropertyName("message")]
+        public required string Message { get; set; }
+
+        [JsonPropertyName("checks")]
+        public Check[] Checks { get; set; } = [];
+
+        [JsonPropertyName("policy")]
+        public Policy? Policy { get; set; }
+    }
+
     public class EntraCheck
     {
         [JsonPropertyName("code")]

@@ -1,0 +1,29 @@
+using System.Windows.Forms;
+using Xunit;
+
+namespace Ensure.Tests
+{
+    public class WindowTests
+    {
+        [Fact]
+        public void ProgramOpensThePosturePassWindow()
+        {
+            using var session = new WindowSession();
+
+            Assert.Equal("PosturePass", session.Ui(() => session.Window.Text));
+            Assert.Equal("Recheck", session.Ui(() => session.Find<Button>("recheckBtn").Text));
+            Assert.Equal("Add work/school account", session.Ui(() => session.Find<Button>("entraBtn").Text));
+            Assert.Equal(Environment.MachineName, session.Ui(() => session.Find<Label>("hostnameLbl").Text));
+        }
+
+        [Fact]
+        public void CloseButtonEndsTheProgram()
+        {
+            using var session = new WindowSession();
+
+            session.Click("closeBtn");
+
+            Assert.True(session.UiThread.Join(TimeSpan.FromSeconds(30)));
+        }
+    }
+}
