@@ -282,7 +282,7 @@ namespace Ensure
 
                     if (agentInfo.HasUpdate)
                     {
-                        updateLbl.Text = "Update to latest version";
+                        this.UIThread(() => updateLbl.Text = "Update to latest version");
                     }
 
                     _ingressUri = new Uri(agentInfo.IngressURL);
@@ -406,7 +406,7 @@ namespace Ensure
 
                 if (currentVersion.ComparePrecedenceTo(latestVersion) == -1)
                 {
-                    updateLbl.Text = "Update to latest version";
+                    this.UIThread(() => updateLbl.Text = "Update to latest version");
                 }
 
                 return true;

@@ -1,3 +1,9 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Xunit;
 
@@ -6,28 +12,73 @@ using Xunit;
 namespace Ensure.Tests
 {
     /// <summary>
-    /// Starts the program as a user does (Program.Main on a UI thread of its own) and reaches its window's
-    /// controls by name.
+    /// Starts the program as a user does (Program.Main on a UI thread, stubs/bin first on PATH) on a state file of
+    /// the agent stand-in written from its sample, and reaches the window's controls by name.
     /// </summary>
     public sealed class WindowSession : IDisposable
     {
-        public readonly Thread UiThread;
-        public readonly Form Window;
+        public static readonly string Stubs = FindStubs();
+        public const string SampleStatus = "Default: 2 of 8 checks need attention.";
 
-        public WindowSession()
+        // Mono posts every await's continuation to a control made on the first UI thread, so each window runs on
+        // that one thread.
+        private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+
+        public readonly string StatePath = Path.GetTempFileName();
+        public readonly ManualResetEventSlim Ended = new();
+        public Form Window { get; private set; }
+
+        public WindowSession(Action<JsonNode> editState = null)
         {
-            UiThread = new Thread(Program.Main);
-            UiThread.SetApartmentState(ApartmentState.STA);
-            UiThread.Start();
-            WaitFor(() => Application.OpenForms.Count > 0 && Application.OpenForms[0].IsHandleCreated, "the window");
-            Window = Application.OpenForms[0];
+            StopAgent();
+            EditState(state =>
+            {
+                state["ingress_port"] = FreePort();
+                editState?.Invoke(state);
+            }, File.ReadAllText(Path.Combine(Stubs, "agent", "state.json")));
+            Environment.SetEnvironmentVariable("ENSURE_AGENT_STATE", StatePath);
+            var binPath = Path.Combine(Stubs, "bin");
+            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(binPath))
+                Environment.SetEnvironmentVariable("PATH", binPath + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
+            UiWork.Add(() =>
+            {
+                try { Program.Main(); }
+                finally { Ended.Set(); }
+            });
+            WaitFor(() => (Window = Application.OpenForms.OfType<Form1>().LastOrDefault(f => f.IsHandleCreated)) != null, "the window");
+        }
+
+        public void EditState(Action<JsonNode> edit, string json = null)
+        {
+            var state = JsonNode.Parse(json ?? File.ReadAllText(StatePath));
+            edit(state);
+            File.WriteAllText(StatePath, state.ToJsonString());
         }
 
         public T Ui<T>(Func<T> read) => (T)Window.Invoke(read);
 
         public T Find<T>(string name) where T : Control => Ui(() => (T)Window.Controls.Find(name, true).Single());
 
-        public void Click(string name) => Ui(() => { Find<Button>(name).PerformClick(); return true; });
+        public string Text(string name) => Ui(() => Find<Control>(name).Text);
+
+        public void Click(string name)
+        {
+            WaitFor(() => Ui(() => Find<Button>(name).Enabled), name + " to be enabled");
+            Ui(() => { Find<Button>(name).PerformClick(); return true; });
+        }
+
+        // A click on a control that has no PerformClick, such as a tenant row or a link.
+        public void Click(Control control) => Ui(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, [EventArgs.Empty]));
+
+        public T[] MainPanel<T>() where T : Control => Ui(() => Find<Panel>("mainPanel").Controls.OfType<T>().ToArray());
+
+        public void WaitForText(string name, string text) => WaitFor(() => Text(name) == text, $"{name} to read \"{text}\" (it reads \"{Text(name)}\")");
+
+        // The status is shown once its message is and Recheck is enabled again, after the last row. Every test
+        // waits for it before the window closes: a request cut off by the close would show a message box.
+        public void WaitForStatus(string message) =>
+            WaitFor(() => Text("statusLbl") == message && Ui(() => Find<Button>("recheckBtn").Enabled), $"the status \"{message}\" (it reads \"{Text("statusLbl")}\")");
 
         public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
@@ -39,10 +90,51 @@ namespace Ensure.Tests
             }
         }
 
+        public static Process[] Agents() => Process.GetProcessesByName("ensure-assessment-service");
+
+        public static void StopAgent()
+        {
+            foreach (var agent in Agents())
+            {
+                agent.Kill();
+                agent.WaitForExit();
+            }
+        }
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            var work = new BlockingCollection<Action>();
+            var thread = new Thread(() =>
+            {
+                foreach (var action in work.GetConsumingEnumerable()) action();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return work;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string FindStubs()
+        {
+            var dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            return Path.Combine(dir, "stubs");
+        }
+
         public void Dispose()
         {
-            if (UiThread.IsAlive) Window.BeginInvoke(new Action(Application.Exit));
-            UiThread.Join(TimeSpan.FromSeconds(30));
+            if (!Ended.IsSet && Window.IsHandleCreated) Window.BeginInvoke(new Action(Application.Exit));
+            Assert.True(Ended.Wait(TimeSpan.FromSeconds(30)), "the program did not end");
+            StopAgent();
+            File.Delete(StatePath);
         }
     }
 }

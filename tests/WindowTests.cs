@@ -9,6 +9,7 @@ namespace Ensure.Tests
         public void ProgramOpensThePosturePassWindow()
         {
             using var session = new WindowSession();
+            session.WaitForStatus(WindowSession.SampleStatus);
 
             Assert.Equal("PosturePass", session.Ui(() => session.Window.Text));
             Assert.Equal("Recheck", session.Ui(() => session.Find<Button>("recheckBtn").Text));
@@ -20,10 +21,11 @@ namespace Ensure.Tests
         public void CloseButtonEndsTheProgram()
         {
             using var session = new WindowSession();
+            session.WaitForStatus(WindowSession.SampleStatus);
 
             session.Click("closeBtn");
 
-            Assert.True(session.UiThread.Join(TimeSpan.FromSeconds(30)));
+            Assert.True(session.Ended.Wait(TimeSpan.FromSeconds(30)));
         }
     }
 }
