@@ -25,6 +25,7 @@ namespace Ensure.Tests
         private static readonly BlockingCollection<Action> UiWork = StartUiThread();
 
         public readonly string StatePath = Path.GetTempFileName();
+        public readonly string OpenedLog = Path.GetTempFileName();
         public readonly ManualResetEventSlim Ended = new();
         public Form Window { get; private set; }
 
@@ -37,6 +38,7 @@ namespace Ensure.Tests
                 editState?.Invoke(state);
             }, File.ReadAllText(Path.Combine(Stubs, "agent", "state.json")));
             Environment.SetEnvironmentVariable("ENSURE_AGENT_STATE", StatePath);
+            Environment.SetEnvironmentVariable("ENSURE_OPENED_LOG", OpenedLog);
             var binPath = Path.Combine(Stubs, "bin");
             if (!Environment.GetEnvironmentVariable("PATH").StartsWith(binPath))
                 Environment.SetEnvironmentVariable("PATH", binPath + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
@@ -70,6 +72,11 @@ namespace Ensure.Tests
 
         // A click on a control that has no PerformClick, such as a tenant row or a link.
         public void Click(Control control) => Ui(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, [EventArgs.Empty]));
+
+        public void ClickLink(LinkLabel link) => Ui(() => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]));
+
+        // What stubs/bin/explorer and control.exe were asked to open.
+        public void WaitForOpened(string line) => WaitFor(() => File.ReadAllLines(OpenedLog).Contains(line), line);
 
         public T[] MainPanel<T>() where T : Control => Ui(() => Find<Panel>("mainPanel").Controls.OfType<T>().ToArray());
 
@@ -135,6 +142,7 @@ namespace Ensure.Tests
             Assert.True(Ended.Wait(TimeSpan.FromSeconds(30)), "the program did not end");
             StopAgent();
             File.Delete(StatePath);
+            File.Delete(OpenedLog);
         }
     }
 }

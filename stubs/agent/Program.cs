@@ -15,6 +15,7 @@ namespace Ensure.Agent
     internal static class Program
     {
         private const int DefaultPolicyId = 1;
+        private const int EntraCheckSeconds = 10;
 
         private static readonly Dictionary<string, string> RemediationTexts = new()
         {
@@ -31,6 +32,9 @@ namespace Ensure.Agent
         // The assessments handed to the ingress, by temporary id.
         private static readonly ConcurrentDictionary<string, JsonNode> Assessments = new();
         private static DateTime? _lastSent;
+
+        // The tenants that /entracheck registered, beside those the state file lists.
+        private static readonly ConcurrentDictionary<string, bool> NewlyRegistered = new();
 
         private static JsonNode State()
         {
@@ -120,7 +124,7 @@ namespace Ensure.Agent
 
                 case "GET /entra/tenants":
                     var tenants = new JsonArray();
-                    foreach (var tenantId in state["registered"].AsArray().Select(t => (string)t))
+                    foreach (var tenantId in Registered(state))
                     {
                         var tenant = state["tenants"].AsArray().FirstOrDefault(t => (string)t["id"] == tenantId);
                         var policyId = (int?)tenant?["policy_id"] ?? 0;
@@ -135,9 +139,40 @@ namespace Ensure.Agent
                     Respond(stream, 200, new JsonObject { ["tenants"] = tenants });
                     break;
 
+                case "POST /entracheck":
+                    EntraCheck(stream);
+                    break;
+
                 default:
                     Respond(stream, 404, new JsonObject { ["error"] = "not found" });
                     break;
+            }
+        }
+
+        private static IEnumerable<string> Registered(JsonNode state) =>
+            state["registered"].AsArray().Select(t => (string)t).Concat(NewlyRegistered.Keys).Distinct();
+
+        // Looks once a second for a work account on this device whose tenant the ingress knows and that is not
+        // registered yet, and streams a line for each look: 404 while looking, 200 once it registered one,
+        // 408 when it gave up.
+        private static void EntraCheck(Stream stream)
+        {
+            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nConnection: close\r\n\r\n");
+            stream.Write(head, 0, head.Length);
+            for (var second = 0; ; second++)
+            {
+                var state = State();
+                var known = state["tenants"].AsArray().Select(t => (string)t["id"]);
+                var account = state["device"]["work_accounts"]?.AsArray().Select(a => (string)a)
+                    .FirstOrDefault(a => known.Contains(a) && !Registered(state).Contains(a));
+                if (account != null) NewlyRegistered[account] = true;
+
+                var code = account != null ? 200 : second >= EntraCheckSeconds ? 408 : 404;
+                var line = Encoding.UTF8.GetBytes(new JsonObject { ["code"] = code }.ToJsonString() + "\n");
+                stream.Write(line, 0, line.Length);
+                stream.Flush();
+                if (code != 404) return;
+                Thread.Sleep(1000);
             }
         }
 
