@@ -18,7 +18,7 @@ namespace Ensure.Tests
         }
 
         [Fact]
-        public void AgentInfoShowsVersionAndUpdate()
+        public void AgentInfoShowsTheVersionAndNoUpdateWhenCurrent()
         {
             using var session = new WindowSession(state => state["agent_version"] = "3.0.2.17");
 
@@ -46,7 +46,8 @@ namespace Ensure.Tests
             Assert.Equal(
                 ["Anti-Malware:", "Encryption:", "Firewall:", "Passphrase:", "OS Updates:", "Lockscreen:", "No Remote Access:", "OS Version:"],
                 session.MainPanel<Label>().Where(l => l.Text.EndsWith(":")).Select(l => session.Ui(() => l.Text)));
-            Assert.Equal(8, session.MainPanel<PictureBox>().Length);
+            var images = session.MainPanel<PictureBox>();
+            Assert.Equal(8, images.Select(image => session.Ui(() => image.Top)).Distinct().Count());
             var links = session.MainPanel<LinkLabel>();
             Assert.Equal(2, links.Length);
             Assert.All(links, link => Assert.Equal("How do I fix this?", session.Ui(() => link.Text)));
@@ -73,9 +74,6 @@ namespace Ensure.Tests
         private static void RegisterBoth(JsonNode state) =>
             state["registered"] = new JsonArray("3f2c8a71-5d4e-4b2a-9c1f-0e6d7b8a9c21", "a81b5e02-7c39-4f6d-8e2b-1d4c6f9a0b37");
 
-        private static string[] TenantRows(WindowSession session) =>
-            session.Ui(() => session.Find<FlowLayoutPanel>("tenantList").Controls.Cast<Control>().Select(row => row.Controls[0].Text).ToArray());
-
         private static Color RowColor(WindowSession session, int index) =>
             session.Ui(() => session.Find<FlowLayoutPanel>("tenantList").Controls[index].BackColor);
 
@@ -85,7 +83,7 @@ namespace Ensure.Tests
             using var session = new WindowSession(RegisterBoth);
 
             session.WaitForStatus("Contoso IT: 2 of 4 checks need attention.");
-            Assert.Equal(["Contoso IT", "Fabrikam Schools"], TenantRows(session));
+            Assert.Equal(["Contoso IT", "Fabrikam Schools"], session.TenantRows());
             Assert.NotEqual(Color.Transparent, RowColor(session, 0));
             Assert.Equal(Color.Transparent, RowColor(session, 1));
         }

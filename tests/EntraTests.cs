@@ -24,7 +24,7 @@ namespace Ensure.Tests
             session.Click("entraBtn");
 
             session.WaitForStatus("Contoso IT: 2 of 4 checks need attention.");
-            Assert.Equal(["Contoso IT"], session.Ui(() => session.Find<FlowLayoutPanel>("tenantList").Controls.Cast<Control>().Select(row => row.Controls[0].Text).ToArray()));
+            Assert.Equal(["Contoso IT"], session.TenantRows());
             Assert.Equal("", session.Text("entraStatusLbl"));
         }
 

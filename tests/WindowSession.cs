@@ -80,6 +80,8 @@ namespace Ensure.Tests
 
         public T[] MainPanel<T>() where T : Control => Ui(() => Find<Panel>("mainPanel").Controls.OfType<T>().ToArray());
 
+        public string[] TenantRows() => Ui(() => Find<FlowLayoutPanel>("tenantList").Controls.Cast<Control>().Select(row => row.Controls[0].Text).ToArray());
+
         public void WaitForText(string name, string text) => WaitFor(() => Text(name) == text, $"{name} to read \"{text}\" (it reads \"{Text(name)}\")");
 
         // The status is shown once its message is and Recheck is enabled again, after the last row. Every test
