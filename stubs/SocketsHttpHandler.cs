@@ -2,6 +2,7 @@
 // Each request gets its own stream from the callback and speaks HTTP/1.1 over it with Connection: close.
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,14 +24,10 @@ namespace System.Net.Http
             var body = request.Content == null ? null : await request.Content.ReadAsByteArrayAsync();
             var head = new StringBuilder();
             head.Append($"{request.Method} {request.RequestUri.PathAndQuery} HTTP/1.1\r\nHost: {request.RequestUri.Authority}\r\n");
-            foreach (var header in request.Headers)
-                head.Append($"{header.Key}: {string.Join(", ", header.Value)}\r\n");
             if (body != null)
-            {
                 request.Content.Headers.ContentLength = body.Length;
-                foreach (var header in request.Content.Headers)
-                    head.Append($"{header.Key}: {string.Join(", ", header.Value)}\r\n");
-            }
+            foreach (var header in body == null ? request.Headers : request.Headers.Concat(request.Content.Headers))
+                head.Append($"{header.Key}: {string.Join(", ", header.Value)}\r\n");
             head.Append("Connection: close\r\n\r\n");
 
             var headBytes = Encoding.UTF8.GetBytes(head.ToString());

@@ -86,9 +86,14 @@ namespace Ensure.Agent
         private static void Respond(Stream stream, int code, JsonNode body)
         {
             var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-            var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {code} {(HttpStatusCode)code}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n");
-            stream.Write(head, 0, head.Length);
+            WriteHead(stream, code, $"Content-Length: {bytes.Length}\r\n");
             stream.Write(bytes, 0, bytes.Length);
+        }
+
+        private static void WriteHead(Stream stream, int code, string headers = "")
+        {
+            var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {code} {(HttpStatusCode)code}\r\nContent-Type: application/json; charset=utf-8\r\n{headers}Connection: close\r\n\r\n");
+            stream.Write(head, 0, head.Length);
         }
 
         private static Version Version3(string version) => Version.Parse(string.Join(".", version.Split('.').Take(3)));
@@ -157,8 +162,8 @@ namespace Ensure.Agent
         // 408 when it gave up.
         private static void EntraCheck(Stream stream)
         {
-            var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json; charset=utf-8\r\nConnection: close\r\n\r\n");
-            stream.Write(head, 0, head.Length);
+            // no Content-Length: the body ends when the connection closes
+            WriteHead(stream, 200);
             for (var second = 0; ; second++)
             {
                 var state = State();
@@ -187,10 +192,11 @@ namespace Ensure.Agent
             }
 
             // /checks/temp/{id} or /checks/temp/{id}/policy/{pid}
+            var policyId = DefaultPolicyId;
             if (parts.Length >= 3 && parts[0] == "checks" && parts[1] == "temp" && Assessments.TryGetValue(parts[2], out var device)
-                && (parts.Length == 3 || parts.Length == 5 && parts[3] == "policy" && int.TryParse(parts[4], out _)))
+                && (parts.Length == 3 || parts.Length == 5 && parts[3] == "policy" && int.TryParse(parts[4], out policyId)))
             {
-                var policy = PolicyById(state, parts.Length == 5 ? int.Parse(parts[4]) : DefaultPolicyId);
+                var policy = PolicyById(state, policyId);
                 if (policy != null)
                 {
                     Respond(stream, 200, DeviceStatus(policy, device));
