@@ -236,7 +236,7 @@ namespace Ensure
 
             using var process = new Process();
             process.StartInfo = startInfo;
-            process.Start();
+            try { process.Start(); } catch (Win32Exception) { return false; }
 
             return true;
         }
@@ -251,6 +251,7 @@ namespace Ensure
             {
                 MessageBox.Show("The background service is not running. Please reinstall the application and try again.", "Service not running", MessageBoxButtons.OK);
                 Application.Exit();
+                return false;
             }
 
             var reqUrl = new Uri(_agentClient.BaseAddress, "/info");
@@ -440,6 +441,7 @@ namespace Ensure
                     recheckBtn.ForeColor = default;
                     recheckBtn.Enabled = true;
 
+                    await StopStatusAnimationAsync();
                     return null;
                 }
             }
@@ -480,6 +482,7 @@ namespace Ensure
                         recheckBtn.ForeColor = default;
                         recheckBtn.Enabled = true;
 
+                        await StopStatusAnimationAsync();
                         return null;
                     }
                 }
@@ -620,6 +623,8 @@ namespace Ensure
                 var buttons = MessageBoxButtons.OK;
                 MessageBox.Show("Could not communicate with the server. Please check your internet connection and try again.", "Communication Error", buttons);
 
+                await StopStatusAnimationAsync();
+                this.UIThread(() => recheckBtn.Enabled = true);
                 return null;
             }
         }
@@ -772,6 +777,15 @@ namespace Ensure
 
                     return false;
                 }
+            }
+            catch (System.Text.Json.JsonException ex)
+            {
+                span?.RecordException(ex);
+                span?.SetStatus(ActivityStatusCode.Error, "failed to refresh device status");
+
+                MessageBox.Show("Unable to refresh the device status. The agent's response could not be read. Please try again.", "Error communicating with agent", MessageBoxButtons.OK);
+
+                return false;
             }
             catch (HttpRequestException ex)
             {
@@ -986,7 +1000,7 @@ namespace Ensure
                     _currentTenants = tenants;
                     SetEntraRegisteredUI(tenants);
                 });
-                OnTenantSelected(tenants[0]);
+                this.UIThread(() => OnTenantSelected(tenants[0]));
             });
         }
 

@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.IO.Pipes;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Xunit;
@@ -54,6 +56,42 @@ namespace Ensure.Tests
         }
 
         [Fact]
+        public void AFailedFirstStatusFetchLeavesRecheckToTheUser()
+        {
+            // The ingress stand-in drops a request whose device lacks a check's value.
+            using var session = new WindowSession(state => state["device"]["firewall"] = null);
+
+            session.Answer("Communication Error", DialogResult.OK);
+
+            session.WaitForRecheck();
+            session.EditState(state => state["device"]["firewall"] = true);
+            session.Click("recheckBtn");
+            session.WaitForStatus(WindowSession.SampleStatus);
+        }
+
+        [Fact]
+        public void RecheckTellsOfAnAgentAnswerThatIsNotJson()
+        {
+            using var session = new WindowSession();
+            session.WaitForStatus(WindowSession.SampleStatus);
+            WindowSession.StopAgent();
+            new Thread(() =>
+            {
+                using var pipe = new NamedPipeServerStream(@"Ensure\Device-Trust-Passport");
+                pipe.WaitForConnection();
+                var reader = new StreamReader(pipe);
+                while (!string.IsNullOrEmpty(reader.ReadLine())) { }
+                var answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 12\r\nConnection: close\r\n\r\nservice busy");
+                pipe.Write(answer, 0, answer.Length);
+            }) { IsBackground = true }.Start();
+
+            session.Click("recheckBtn");
+
+            session.Answer("Error communicating with agent", DialogResult.OK);
+            session.WaitForRecheck();
+        }
+
+        [Fact]
         public void RecheckShowsTheChangedState()
         {
             using var session = new WindowSession();
@@ -86,6 +124,19 @@ namespace Ensure.Tests
             Assert.Equal(["Contoso IT", "Fabrikam Schools"], session.TenantRows());
             Assert.NotEqual(Color.Transparent, RowColor(session, 0));
             Assert.Equal(Color.Transparent, RowColor(session, 1));
+        }
+
+        [Fact]
+        public void TheFirstTenantsFailedStatusIsAskedAboutOnTheWindowsThread()
+        {
+            using var session = new WindowSession(state =>
+            {
+                RegisterBoth(state);
+                state["tenants"][0]["policy_id"] = 99; // a policy that the ingress doesn't know
+            });
+
+            Assert.True(session.Answer("Error communicating with server", DialogResult.Cancel));
+            session.WaitForRecheck();
         }
 
         [Fact]

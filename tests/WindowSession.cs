@@ -89,6 +89,20 @@ namespace Ensure.Tests
         public void WaitForStatus(string message) =>
             WaitFor(() => Text("statusLbl") == message && Ui(() => Find<Button>("recheckBtn").Enabled), $"the status \"{message}\" (it reads \"{Text("statusLbl")}\")");
 
+        // Answers the message box with this caption and tells whether the window's own thread shows it.
+        public bool Answer(string caption, DialogResult answer)
+        {
+            Form box = null;
+            WaitFor(() => (box = Ui(() => Application.OpenForms.OfType<Form>().FirstOrDefault(f => f != Window && f.Text == caption))) != null, $"the message \"{caption}\"");
+            var onWindowThread = Ui(() => !box.InvokeRequired);
+            box.Invoke(new Action(() => box.DialogResult = answer));
+            return onWindowThread;
+        }
+
+        public bool Animating() => Ui(() => typeof(Form1).GetField("_statusAniCts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Window) != null);
+
+        public void WaitForRecheck() => WaitFor(() => Ui(() => Find<Button>("recheckBtn").Enabled) && !Animating(), "Recheck to be enabled and the status animation to stop");
+
         public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
             var until = DateTime.Now.AddSeconds(seconds);

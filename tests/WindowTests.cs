@@ -18,6 +18,25 @@ namespace Ensure.Tests
         }
 
         [Fact]
+        public void WithoutTheAgentTheWindowSaysSoAndEnds()
+        {
+            var agent = Path.Combine(WindowSession.Stubs, "agent", "bin", "ensure-assessment-service.exe");
+            File.Move(agent, agent + ".moved");
+            try
+            {
+                using var session = new WindowSession();
+
+                session.Answer("Service not running", DialogResult.OK);
+
+                Assert.True(session.Ended.Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                File.Move(agent + ".moved", agent);
+            }
+        }
+
+        [Fact]
         public void CloseButtonEndsTheProgram()
         {
             using var session = new WindowSession();
