@@ -45,6 +45,9 @@ namespace Ensure.Tests
 
             UiWork.Add(() =>
             {
+                // An earlier window that Application.Exit closed from a worker thread may have left its quit
+                // message behind, which would end this one at once.
+                Application.DoEvents();
                 try { Program.Main(); }
                 finally { Ended.Set(); }
             });
