@@ -349,15 +349,15 @@ namespace Ensure
                     }
                 }
 
-                var agentInfo = await response.Content.ReadFromJsonAsync<AgentStatus>();
+                var agentStatus = await response.Content.ReadFromJsonAsync<AgentStatus>();
 
-                if (agentInfo == null)
+                if (agentStatus == null)
                 {
                     span?.SetStatus(ActivityStatusCode.Error, "failed to get temporary id from agent");
                     throw new Exception("failed to get temporary id from agent");
                 }
 
-                return agentInfo.TemporaryId;
+                return agentStatus.TemporaryId;
             }
             catch (Exception)
             {
