@@ -620,8 +620,7 @@ namespace Ensure
             catch (Exception ex)
             {
                 span?.RecordException(ex);
-                var buttons = MessageBoxButtons.OK;
-                MessageBox.Show("Could not communicate with the server. Please check your internet connection and try again.", "Communication Error", buttons);
+                MessageBox.Show("Could not communicate with the server. Please check your internet connection and try again.", "Communication Error", MessageBoxButtons.OK);
 
                 await StopStatusAnimationAsync();
                 this.UIThread(() => recheckBtn.Enabled = true);
@@ -1137,7 +1136,6 @@ namespace Ensure
             Color sidebarBorder = Color.FromArgb(228, 226, 218);
             Color textMuted     = Color.FromArgb(153, 153, 153);
 
-            ComponentResourceManager resources = new ComponentResourceManager(typeof(Form1));
             this.closeBtn          = new Button();
             this.logoPicBox        = new PictureBox();
             this.versionLbl        = new Label();
