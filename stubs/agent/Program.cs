@@ -56,10 +56,15 @@ namespace Ensure.Agent
                 }
             }) { IsBackground = true }.Start();
 
+            // The next instance waits before a connected one is served: the instances of a name share one listening
+            // socket, which closes, resetting any client still queued on it, once none is left.
+            NamedPipeServerStream Listen() => new(@"Ensure\Device-Trust-Passport", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+            var listening = Listen();
             while (true)
             {
-                var pipe = new NamedPipeServerStream(@"Ensure\Device-Trust-Passport", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
-                pipe.WaitForConnection();
+                listening.WaitForConnection();
+                var pipe = listening;
+                listening = Listen();
                 ThreadPool.QueueUserWorkItem(_ => Serve(pipe, Agent));
             }
         }
