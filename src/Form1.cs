@@ -135,7 +135,8 @@ namespace Ensure
                     {
                         statusLbl.BeginInvoke(() =>
                         {
-                            statusLbl.Text = header + "\n" + step;
+                            // the animation may be stopped, and the final status set, before this runs
+                            if (!token.IsCancellationRequested) statusLbl.Text = header + "\n" + step;
                         });
                     }
 
